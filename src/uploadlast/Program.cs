@@ -1,4 +1,4 @@
-using NDesk.Options;
+using Mono.Options;
 using System;
 
 namespace uploadlast
