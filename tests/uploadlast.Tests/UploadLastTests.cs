@@ -75,12 +75,11 @@ namespace uploadlast.Tests
             return Run([.. args, .. More]);
         }
 
-        string WriteFile(string Folder, string Name, string Content, int DaysAgo)
+        void WriteFile(string Folder, string Name, string Content, int DaysAgo)
         {
             string path = Path.Combine(Folder, Name);
             File.WriteAllText(path, Content);
             File.SetLastWriteTime(path, DateTime.Now.AddDays(-DaysAgo));
-            return path;
         }
 
         [Fact]
